@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using TelleRen.Utilities.Client;
-using TelleRen.Utilities.Shared;
 using CitizenFX.Core;
 using CitizenFX.Core.Native;
 using CitizenFX.Core.UI;

@@ -275,7 +275,7 @@ namespace CyreZo.Client
         {
             isFlashlightReset = true;
             Player player = Game.Player;
-            PlayerPed playerPed = player.Character;
+            Ped playerPed = player.Character;
 
             playerPed.Task.ClearSecondary();
             DeleteEntity(ref fl);

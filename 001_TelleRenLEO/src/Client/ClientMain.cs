@@ -12,7 +12,7 @@ namespace CyreZo.Client
 {
     public partial class ClientMain : BaseScript
     {
-        public static List<SpotlightState> spotlights = new List<SpotlightState>();
+        public static List<spotlight> spotlights = new List<spotlight>();
         public class spotlight
         {
             public int entity { get; set; }
@@ -233,24 +233,6 @@ namespace CyreZo.Client
             BeginTextCommandDisplayText("STRING");
             AddTextComponentSubstringPlayerName(displayText);
             EndTextCommandDisplayText(0.05f, 0.05f);
-        }
-
-        private async Task PosUpdate()
-        {
-            Vector3 PP = Game.Player.Character.Position;
-            float distance = Vdist(PP.X, PP.Y, PP.Z, SoundPos.X, SoundPos.Y, SoundPos.Z);
-            if (SoundRadius == 0)
-            {
-                SoundRadius = 1;
-            }
-            if(distance > SoundRadius)
-            {
-                SendNuiMessage("{\"type\":\"updateSoundPosition\",\"volume\": \"" + 0 + "\",\"radius\": \"" + SoundRadius + "\",\"distance\": \"" + distance + "\"}");
-                return;
-            }
-            float per = 1.0f / SoundRadius;
-            float difValue = 1.0f - distance * per;
-            SendNuiMessage("{\"type\":\"updateSoundPosition\",\"volume\": \"" + difValue + "\",\"radius\": \"" + SoundRadius + "\",\"distance\": \"" + distance + "\"}");
         }
 
         private void SoundToCoords(float positionX, float positionY, float positionZ, float soundRadius, string soundFile, float soundVolume)

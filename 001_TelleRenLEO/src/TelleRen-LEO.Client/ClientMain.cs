@@ -3,7 +3,6 @@ using CitizenFX.Core;
 using CitizenFX.Core.UI;
 using static CitizenFX.Core.Native.API;
 using System.Threading.Tasks;
-using TelleRenLib;
 
 namespace CyreZo.Client
 {

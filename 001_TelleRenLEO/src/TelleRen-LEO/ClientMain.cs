@@ -101,16 +101,12 @@ namespace CyreZo.Client
 
                     return;
                 }
-                StartLEO();
+                Init();
                 isStarted = true;
                 Debug.WriteLine("Started");
 
 
             }
-        }
-        async Task OnPlayerSpawned()
-        {
-
         }
         float lastAngle = 0.0f;
         private void Desync()
@@ -441,7 +437,7 @@ namespace CyreZo.Client
             {
                 return;
             }
-            var state = JsonConvert.DeserializeObject<SpotlightState>(value);
+            var state = JsonConvert.DeserializeObject<spotlight>(value);
             if (state == null)
             {
                 return;

@@ -10,9 +10,8 @@ namespace CyreZo.Client
 {
     public partial class ClientMain : BaseScript
     {
-        public ClientMain()
+        private async void HandleCuffed(int target, bool rough)
         {
-            EventHandlers["TelleRen-LEO:Client:Handcuff"] += new Action<int, bool>(async (target, rough) =>
             {
                 var cuffObject = -1;
                 cuffing = true;
@@ -97,7 +96,7 @@ namespace CyreZo.Client
                     CitizenFX.Core.Native.API.SetPedPathCanUseLadders(PlayerPed.Handle, true);
                     CitizenFX.Core.Native.API.SetEnableHandcuffs(PlayerPed.Handle, false);
                 }
-            });
+            }
         }
 
         private async Task OnPlayerSpawned()

@@ -1,10 +1,7 @@
-using TelleRen.Client;
 using CitizenFX.Core;
 using static CitizenFX.Core.Native.API;
-using static TelleRen.Client.MiscFunctions;
 
 using Newtonsoft.Json;
-using TelleRen.Config;
 using TelleRen.Utilities.Client;
 
 namespace CyreZo.Client

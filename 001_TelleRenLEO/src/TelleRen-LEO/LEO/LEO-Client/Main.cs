@@ -5,7 +5,6 @@ using TelleRen.Utilities.Client;
 using CitizenFX.Core.UI;
 using Newtonsoft.Json;
 using static CitizenFX.Core.Native.API;
-using CyreZo.Config;
 
 namespace CyreZo.Client
 {
