@@ -1,4 +1,5 @@
 using CitizenFX.Core;
+using CitizenFX.Core.Native;
 using CitizenFX.Core.Stub;
 using Leo = CyreZo.Client.ClientMain;
 
@@ -24,7 +25,7 @@ public abstract class ResourceTest
 
     protected static EntityData Me => Host.LocalPed;
     protected static List<ServerEvent> Sent(string name) => Host.ServerEvents.Where(e => e.Name == name).ToList();
-    protected static bool Notified(string text) => Host.Log.Any(l => l.StartsWith("notification:") && l.Contains(text));
+    protected static bool Notified(string text) => Host.Log.Any(l => l.StartsWith("notification:") && l.EndsWith(text));
     protected static void Command(string line) { Host.Command(line); }
 }
 
@@ -32,8 +33,9 @@ public abstract class LeoTest : ResourceTest
 {
     protected readonly Leo Leo;
 
-    protected LeoTest()
+    protected LeoTest(params string[] started)
     {
+        foreach (var resource in started) Host.ResourceStates[resource] = "started";
         Leo = Host.Scripts.OfType<Leo>().Single();
         Host.In(Leo.Init);
     }
@@ -47,4 +49,16 @@ public abstract class LeoTest : ResourceTest
     }
 
     protected static EntityData PedOf(PlayerData p) => Host.Entity(p.Ped);
+    protected static dynamic MyState(string key) => Host.Players[0].State.Get(key);
+    protected static EntityData Single(string model) => Host.Entities.Values.Single(e => e.Model == (uint)API.GetHashKey(model));
+
+    // Seeds the game's random so that the next roll of GetRandomIntInRange(0, 100) is above 50 (or not).
+    protected static void Roll(bool high) => SeedWhere(r => r.Next(0, 100) > 50 == high);
+
+    protected static void SeedWhere(Func<Random, bool> wanted)
+    {
+        int seed = 0;
+        while (!wanted(new Random(seed))) seed++;
+        Host.Random = new Random(seed);
+    }
 }

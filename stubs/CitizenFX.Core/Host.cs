@@ -13,8 +13,8 @@ namespace CitizenFX.Core.Stub
 {
     public class EntityData
     {
-        public int Handle, NetId, Owner, AttachedTo, Vehicle, LastVehicle, Seat = -3, Health = 200, Alpha = 255, AnimFlags, AnimEnds = -1, RagdollUntil;
-        public string Kind, Gait = "", AnimDict, AnimName, Scenario, MoveNetwork;
+        public int Handle, NetId, Owner, AttachedTo, Vehicle, LastVehicle, Seat = -3, Health = 200, Alpha = 255, RagdollUntil;
+        public string Kind, Gait = "", Scenario, MoveNetwork;
         public uint Model, CurrentWeapon = (uint)WeaponHash.Unarmed;
         public Vector3 Position;
         public Vector3? MoveTarget;
@@ -25,7 +25,16 @@ namespace CitizenFX.Core.Stub
         public Dictionary<uint, int> Weapons = new Dictionary<uint, int>();
         public Dictionary<int, int> Seats = new Dictionary<int, int>();
         public HashSet<int> OpenDoors = new HashSet<int>();
-        public bool PlayingAnim(string dict, string name) => AnimDict == dict && AnimName == name && (AnimEnds < 0 || Host.Now < AnimEnds);
+        // The anims in the ped's two task slots: the primary one and the secondary (upper-body, flag 16) one.
+        public readonly AnimData[] Anims = new AnimData[2];
+        public bool PlayingAnim(string dict, string name) => Anims.Any(a => a != null && a.Dict == dict && a.Name == name && (a.Ends < 0 || Host.Now < a.Ends));
+        public bool PlayingAnyAnim => Anims.Any(a => a != null && (a.Ends < 0 || Host.Now < a.Ends));
+    }
+
+    public class AnimData
+    {
+        public string Dict, Name;
+        public int Flags, Ends;
     }
 
     public class PlayerData
@@ -58,7 +67,8 @@ namespace CitizenFX.Core.Stub
         public static readonly List<string> Log = new List<string>();
         public static readonly List<ServerEvent> ServerEvents = new List<ServerEvent>();
         public static readonly List<string> NuiMessages = new List<string>();
-        public static readonly List<string> DrawnText = new List<string>(), Lights = new List<string>();
+        public static readonly List<string> DrawnText = new List<string>();
+        public static readonly List<Vector3[]> Lights = new List<Vector3[]>();
         public static readonly Dictionary<int, string> Feed = new Dictionary<int, string>();
         public static readonly Dictionary<int, EntityData> Entities = new Dictionary<int, EntityData>();
         public static readonly List<PlayerData> Players = new List<PlayerData>();
@@ -67,7 +77,7 @@ namespace CitizenFX.Core.Stub
         public static readonly Dictionary<string, string> KeyMappings = new Dictionary<string, string>();
         public static readonly Dictionary<string, Delegate> Exports = new Dictionary<string, Delegate>();
         public static readonly Dictionary<string, string> ResourceStates = new Dictionary<string, string>(), ResourceFolders = new Dictionary<string, string>();
-        public static readonly HashSet<string> NuiCallbacks = new HashSet<string>();
+        public static readonly HashSet<string> NuiCallbacks = new HashSet<string>(), AnimDicts = new HashSet<string>();
         public static readonly Dictionary<int, Vector3> SpeedZones = new Dictionary<int, Vector3>();
         public static readonly HashSet<int> Held = new HashSet<int>(), JustPressed = new HashSet<int>(), Disabled = new HashSet<int>();
         public static readonly List<KeyValuePair<string, Delegate>> StateHandlers = new List<KeyValuePair<string, Delegate>>();
@@ -91,7 +101,7 @@ namespace CitizenFX.Core.Stub
             foreach (var c in new System.Collections.IDictionary[] { Feed, Entities, Commands, KeyMappings, Exports, ResourceStates, ResourceFolders, SpeedZones })
                 c.Clear();
             Log.Clear(); ServerEvents.Clear(); NuiMessages.Clear(); DrawnText.Clear(); Lights.Clear(); Players.Clear(); Scripts.Clear();
-            NuiCallbacks.Clear(); Held.Clear(); JustPressed.Clear(); Disabled.Clear(); StateHandlers.Clear(); timers.Clear(); pending.Clear(); pressedNext.Clear();
+            NuiCallbacks.Clear(); AnimDicts.Clear(); Held.Clear(); JustPressed.Clear(); Disabled.Clear(); StateHandlers.Clear(); timers.Clear(); pending.Clear(); pressedNext.Clear();
             Now = 100000; FrameNumber = 0; nextHandle = 0; nextNetId = 0; Random = new Random(0);
             NuiFocus = PauseMenu = false; CamRot = Vector3.Zero; VoiceDistance = 8f; text = "";
             Server = Handshake;

@@ -11,7 +11,6 @@ namespace CitizenFX.Core.Native
     {
         static readonly string[] bones = { "", "windscreen", "door_dside_f", "door_pside_f", "door_dside_r", "door_pside_r", "boot" };
         static readonly Vector3[] boneOffsets = { new Vector3(), new Vector3(0, 0.6f, 0.9f), new Vector3(-1f, 0.5f, 0), new Vector3(1f, 0.5f, 0), new Vector3(-1f, -0.6f, 0), new Vector3(1f, -0.6f, 0), new Vector3(0, -2.5f, 0) };
-        static readonly HashSet<string> dicts = new HashSet<string>();
 
         static EntityData E(int handle) => Host.Entity(handle);
         static PlayerData P(int index) => Host.Players.FirstOrDefault(p => p.Index == index);
@@ -66,8 +65,9 @@ namespace CitizenFX.Core.Native
         }
         public static void AttachEntityToEntity(int entity, int target, int bone, float x, float y, float z, float rx, float ry, float rz, bool p9, bool soft, bool collision, bool isPed, int vertex, bool fixedRot)
         {
+            var b = E(target).Kind == "vehicle" && bone > 0 && bone < bones.Length ? boneOffsets[bone] : new Vector3();
             E(entity).AttachedTo = target;
-            E(entity).Position = GetOffsetFromEntityInWorldCoords(target, x, y, z);
+            E(entity).Position = GetOffsetFromEntityInWorldCoords(target, b.X + x, b.Y + y, b.Z + z);
         }
         public static void DetachEntity(int entity, bool p1, bool collision) { if (E(entity) != null) E(entity).AttachedTo = 0; }
         public static bool IsEntityAttached(int entity) => E(entity)?.AttachedTo > 0;
@@ -107,29 +107,34 @@ namespace CitizenFX.Core.Native
         public static void RequestModel(uint model) { }
         public static bool HasModelLoaded(uint model) => true;
         public static void SetModelAsNoLongerNeeded(uint model) { }
-        public static void RequestAnimDict(string dict) => dicts.Add(dict);
-        public static bool HasAnimDictLoaded(string dict) => dicts.Contains(dict);
-        public static void RemoveAnimDict(string dict) => dicts.Remove(dict);
+        public static void RequestAnimDict(string dict) => Host.AnimDicts.Add(dict);
+        public static bool HasAnimDictLoaded(string dict) => Host.AnimDicts.Contains(dict);
+        public static void RemoveAnimDict(string dict) => Host.AnimDicts.Remove(dict);
         public static void TaskPlayAnim(int ped, string dict, string name, float blendIn, float blendOut, int duration, int flags, float rate, bool lockX, bool lockY, bool lockZ)
         {
-            var e = E(ped);
-            e.AnimDict = dict; e.AnimName = name; e.AnimFlags = flags; e.Scenario = null;
-            e.AnimEnds = duration > 0 ? Host.Now + duration : -1;
+            bool secondary = (flags & 16) != 0;
+            E(ped).Anims[secondary ? 1 : 0] = new AnimData { Dict = dict, Name = name, Flags = flags, Ends = duration > 0 ? Host.Now + duration : -1 };
+            if (!secondary) E(ped).Scenario = null;
         }
         public static bool IsEntityPlayingAnim(int entity, string dict, string name, int taskFlag) => E(entity)?.PlayingAnim(dict, name) ?? false;
-        public static void StopAnimTask(int ped, string dict, string name, float speed) { if (E(ped).PlayingAnim(dict, name)) E(ped).AnimDict = E(ped).AnimName = null; }
-        public static void TaskStartScenarioInPlace(int ped, string scenario, int p2, bool enterAnim) { E(ped).Scenario = scenario; E(ped).AnimDict = E(ped).AnimName = null; }
+        public static void StopAnimTask(int ped, string dict, string name, float speed)
+        {
+            for (int i = 0; i < 2; i++)
+                if (E(ped).Anims[i]?.Dict == dict && E(ped).Anims[i]?.Name == name) E(ped).Anims[i] = null;
+        }
+        public static void TaskStartScenarioInPlace(int ped, string scenario, int p2, bool enterAnim) { E(ped).Scenario = scenario; E(ped).Anims[0] = null; }
+        public static bool IsPedUsingScenario(int ped, string scenario) => E(ped).Scenario == scenario;
         public static void ClearPedTasks(int ped)
         {
             var e = E(ped);
-            e.AnimDict = e.AnimName = e.Scenario = e.MoveNetwork = null;
+            e.Anims[0] = e.Anims[1] = null;
+            e.Scenario = e.MoveNetwork = null;
             e.MoveTarget = null;
         }
         public static void ClearPedSecondaryTask(int ped)
         {
-            var e = E(ped);
-            if ((e.AnimFlags & 16) != 0) e.AnimDict = e.AnimName = null;
-            e.MoveNetwork = null;
+            E(ped).Anims[1] = null;
+            E(ped).MoveNetwork = null;
         }
         public static void TaskGoStraightToCoord(int ped, float x, float y, float z, float speed, int timeout, float heading, float slide)
         {
@@ -225,7 +230,7 @@ namespace CitizenFX.Core.Native
         public static float GetGameplayCamRelativeHeading() => 0f;
         public static int GetFollowPedCamViewMode() => 1;
         public static void DrawSpotLightWithShadow(float x, float y, float z, float dx, float dy, float dz, int r, int g, int b, float distance, float brightness, float roundness, float radius, float falloff, int shadow)
-            => Host.Lights.Add($"spotlight at {new Vector3(x, y, z)} towards {new Vector3(dx, dy, dz)}");
+            => Host.Lights.Add(new[] { new Vector3(x, y, z), new Vector3(dx, dy, dz) });
         public static int StartShapeTestCapsule(float x1, float y1, float z1, float x2, float y2, float z2, float radius, int flags, int ignore, int p9) => 1;
         public static int GetShapeTestResult(int handle, ref bool hit, ref Vector3 end, ref Vector3 normal, ref int entity) { hit = false; return 2; }
         public static void MumbleSetAudioInputDistance(float distance) => Host.VoiceDistance = distance;

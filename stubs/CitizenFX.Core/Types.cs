@@ -143,7 +143,7 @@ namespace CitizenFX.Core
         public float Heading { get => Data.Heading; set => Data.Heading = value; }
         public Vector3 Rotation { get => new Vector3(0, 0, Data.Heading); set => Data.Heading = value.Z; }
         public Model Model => new Model((int)Data.Model);
-        public StateBag State => Data.State;
+        public StateBag State => Host.Entity(Handle)?.State ?? new StateBag("entity:0");
         public int NetworkId => Data.NetId;
         public bool IsVisible => Data.Alpha > 0;
         public bool IsDead => API.IsEntityDead(Handle);

@@ -138,6 +138,19 @@ namespace CyreZo.Client
             EventHandlers["TelleRen-LEO:SendMessage"] += new Action<Vector3, string>(SendMessage);
             EventHandlers["TelleRen-LEO:SendMessage2"] += new Action<int, string>(SendMessage2);
             EventHandlers["TelleRen-LEO:SoundToCoords"] += new Action<float, float, float, float, string, float>(SoundToCoords);
+            Exports.Add("UseMegaphone", new Action(() =>
+            {
+                if (voiceDistance < 0)
+                {
+                    voiceDistance = MumbleGetTalkerProximity();
+                    MumbleSetAudioInputDistance(50f);
+                }
+                else
+                {
+                    MumbleSetAudioInputDistance(voiceDistance);
+                    voiceDistance = -1f;
+                }
+            }));
 
             RegisterCommand("cuffh", new Action(StartCuffRough), false);
             TriggerEvent("chat:addSuggestion", "/cuffh", "Handcuff the player roughly.");

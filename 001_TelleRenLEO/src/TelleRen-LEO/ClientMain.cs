@@ -65,6 +65,7 @@ namespace CyreZo.Client
         List<int> avoidProps = new List<int>();
         int sz = -1;
         float angle = 0.0f;
+        float voiceDistance = -1f;
         string DesyncKey = "";
         bool isStarted = false;
         bool desynced = false;
@@ -149,6 +150,17 @@ namespace CyreZo.Client
 
         async void FlashLightStart(int view)
         {
+            anim = view - 1;
+            if (!DoesEntityExist(fl))
+            {
+                await LoadModel(GetHashKey("prop_bd_flashlight_01"));
+                fl = CreateObject(GetHashKey("prop_bd_flashlight_01"), Game.PlayerPed.Position.X, Game.PlayerPed.Position.Y, Game.PlayerPed.Position.Z, true, true, true);
+                AttachEntityToEntity(fl, PlayerPedId(), GetPedBoneIndex(PlayerPedId(), 18905), 0.24208291f, 0.018281767f, 0.05752498f, -14.181157f, -2.1490257f, 91.52197f, true, true, false, true, 1, true);
+                isFlashlightReset = false;
+                Tick += FlashLightTick;
+                Tick += AnimTick;
+                Tick += PointTick;
+            }
             switch (view)
             {
                 case 1:
@@ -163,8 +175,8 @@ namespace CyreZo.Client
 
                     break;
                 case 3:
-
-
+                    await LoadAnim("anim@mp_point");
+                    TaskMoveNetworkByName(PlayerPedId(), "task_mp_pointing", 0.5f, false, "anim@mp_point", 24);
                     break;
             }
         }
@@ -229,8 +241,9 @@ namespace CyreZo.Client
         }
         async void StopFlashLight()
         {
-            if (anim >= 2)
+            if (anim >= 0)
             {
+                isFlashlightReset = true;
                 TaskPlayAnim(PlayerPedId(), "amb@world_human_security_shine_torch@male@exit", "exit", 2.0f, 2.5f, -1, 50, 0, false, false, false);
                 await Delay(1500);
                 ClearPedTasks(PlayerPedId());
@@ -240,6 +253,7 @@ namespace CyreZo.Client
 
                 anim = -1;
                 aiming = false;
+                FlashLightReset();
 
 
             }

@@ -52,7 +52,7 @@ namespace CyreZo.Client
                 }
                 else
                 {
-                    if (currentanim != null && !API.IsEntityPlayingAnim(Game.PlayerPed.Handle, currentanim.dict, currentanim.anim, 51)) { CopIdleToggle(); }
+                    if (currentanim != null && !(currentanim.isScenario ? API.IsPedUsingScenario(Game.PlayerPed.Handle, currentanim.dict) : API.IsEntityPlayingAnim(Game.PlayerPed.Handle, currentanim.dict, currentanim.anim, 51))) { CopIdleToggle(); }
                 }
             }
         }
