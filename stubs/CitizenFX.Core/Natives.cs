@@ -70,7 +70,6 @@ namespace CitizenFX.Core.Native
             E(entity).Position = GetOffsetFromEntityInWorldCoords(target, b.X + x, b.Y + y, b.Z + z);
         }
         public static void DetachEntity(int entity, bool p1, bool collision) { if (E(entity) != null) E(entity).AttachedTo = 0; }
-        public static bool IsEntityAttached(int entity) => E(entity)?.AttachedTo > 0;
         public static int CreateObject(int model, float x, float y, float z, bool network, bool mission, bool door) => Host.Create("object", (uint)model, new Vector3(x, y, z)).Handle;
         public static int CreateWeaponObject(uint weapon, int ammo, float x, float y, float z, bool showModel, float scale, int model) => Host.Create("object", weapon, new Vector3(x, y, z)).Handle;
         public static void DeleteEntity(ref int entity) { Host.Entities.Remove(entity); entity = 0; }

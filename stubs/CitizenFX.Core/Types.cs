@@ -17,7 +17,6 @@ namespace CitizenFX.Core
         public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
         public static Vector3 Zero => new Vector3();
         public float DistanceTo(Vector3 o) => (float)Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z));
-        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static bool operator ==(Vector3 a, Vector3 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public override bool Equals(object o) => o is Vector3 v && v == this;
@@ -38,14 +37,13 @@ namespace CitizenFX.Core
     public delegate object CallbackDelegate(params object[] args);
 
     public enum VehicleClass { Compacts, Sedans, SUVs, Coupes, Muscle, SportsClassics, Sports, Super, Motorcycles, OffRoad, Industrial, Utility, Vans, Cycles, Boats, Helicopters, Planes, Service, Emergency, Military, Commercial, Trains }
-    public enum VehicleSeat { None = -3, Any = -2, Driver = -1, Passenger = 0, LeftRear = 1, RightRear = 2 }
-    public enum WeaponHash : uint { Unarmed = 0xA2719263, Pistol = 0x1B06D571, Flashlight = 0x8BB05FD7 }
+    public enum VehicleSeat { None = -3, Driver = -1, Passenger = 0, LeftRear = 1, RightRear = 2 }
+    public enum WeaponHash : uint { Unarmed = 0xA2719263, Pistol = 0x1B06D571 }
 
     public class EventHandlerEntry
     {
         internal readonly List<Delegate> Handlers = new List<Delegate>();
         public static EventHandlerEntry operator +(EventHandlerEntry entry, Delegate handler) { entry.Handlers.Add(handler); return entry; }
-        public static EventHandlerEntry operator -(EventHandlerEntry entry, Delegate handler) { entry.Handlers.Remove(handler); return entry; }
     }
 
     public class EventHandlerDictionary : Dictionary<string, EventHandlerEntry>
