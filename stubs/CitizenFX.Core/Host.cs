@@ -61,7 +61,7 @@ namespace CitizenFX.Core.Stub
     public static class Host
     {
         public const int FrameMs = 10;
-        public static int Now, FrameNumber;
+        public static int Now;
         public static Random Random;
         public static string Resource;
         public static readonly List<string> Log = new List<string>();
@@ -102,7 +102,7 @@ namespace CitizenFX.Core.Stub
                 c.Clear();
             Log.Clear(); ServerEvents.Clear(); NuiMessages.Clear(); DrawnText.Clear(); Lights.Clear(); Players.Clear(); Scripts.Clear();
             NuiCallbacks.Clear(); AnimDicts.Clear(); Held.Clear(); JustPressed.Clear(); Disabled.Clear(); StateHandlers.Clear(); timers.Clear(); pending.Clear(); pressedNext.Clear();
-            Now = 100000; FrameNumber = 0; nextHandle = 0; nextNetId = 0; Random = new Random(0);
+            Now = 100000; nextHandle = 0; nextNetId = 0; Random = new Random(0);
             NuiFocus = PauseMenu = false; CamRot = Vector3.Zero; VoiceDistance = 8f; text = "";
             Server = Handshake;
             LocalPlayer = AddPlayer(1, Vector3.Zero).Index;
@@ -162,7 +162,7 @@ namespace CitizenFX.Core.Stub
         {
             In(() =>
             {
-                Now += FrameMs; FrameNumber++;
+                Now += FrameMs;
                 JustPressed.Clear(); JustPressed.UnionWith(pressedNext); pressedNext.Clear();
                 Disabled.Clear(); DrawnText.Clear(); Lights.Clear();
                 foreach (var e in Entities.Values.Where(e => e.MoveTarget.HasValue).ToList())
