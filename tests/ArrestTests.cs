@@ -1,3 +1,4 @@
+using CitizenFX.Core;
 using CitizenFX.Core.Native;
 using CitizenFX.Core.Stub;
 
@@ -56,6 +57,10 @@ public class ArrestTests : LeoTest
         Assert.True(Me.PlayingAnim("mp_arresting", "a_uncuff"));
         Host.Run(1500);
         Assert.Equal("handcuffsOff", Sent("TelleRen-LEO-Server:SoundToCoords").Single().Args[4]);
+        PedOf(other).Position = new Vector3(0, 5, 0);
+        Host.AddPlayer(3, new Vector3(0, -0.8f, 0));
+        Command("/uncuff");
+        Assert.DoesNotContain(Host.Log, l => l.StartsWith("script error"));
     }
 
     [Fact]

@@ -11,7 +11,7 @@ public class EscortTests : LeoTest
         Host.Run(500);
         Assert.Empty(Sent("TelleRen-LEO:GetGrabbed"));
         Command("/grab");
-        Other(1.5f);
+        Host.AddPlayer(2, new Vector3(0, 1.5f, 0));
         Command("/grab");
         Host.Run(500);
         Assert.Equal(2, Sent("TelleRen-LEO:GetGrabbed").Single().Args[0]);
@@ -121,6 +121,9 @@ public class EscortTests : LeoTest
     public void PullTasksIntoTheVehicleThenReportsThePulledPed()
     {
         var car = Host.AddVehicle(new Vector3(0, 2, 0));
+        Command("/pull");
+        Command("/unseat");
+        Assert.DoesNotContain(Host.Log, l => l.StartsWith("script error"));
         var other = Other(2f);
         API.TaskEnterVehicle(other.Ped, car.Handle, -1, -1, 1f, 0, 0);
         Command("/pull");
@@ -164,5 +167,12 @@ public class EscortTests : LeoTest
         Host.Run(300);
         Assert.Equal(tackler.Ped, Me.AttachedTo);
         Assert.True(Me.PlayingAnim("missmic2ig_11", "mic_2_ig_11_intro_p_one"));
+        Host.Run(5000);
+        Me.Position = Vector3.Zero;
+        PedOf(tackler).Position = new Vector3(0, -1, -1);
+        Host.Event("TelleRen-LEO:HandleTackled", 2);
+        Host.Run(100);
+        Assert.Equal(0, Me.AttachedTo);
+        Assert.False(Me.PlayingAnim("missmic2ig_11", "mic_2_ig_11_intro_p_one"));
     }
 }

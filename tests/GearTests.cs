@@ -1,3 +1,4 @@
+using CitizenFX.Core;
 using CitizenFX.Core.Stub;
 using Newtonsoft.Json.Linq;
 
@@ -18,6 +19,13 @@ public class GearTests : LeoTest
         Host.Run(2000);
         Assert.Null(Host.Entity(flashlight.Handle));
         Assert.False(Me.PlayingAnyAnim);
+        var theirs = Host.Create("object", flashlight.Model, new Vector3(0, 0.3f, 0));
+        theirs.Owner = Other(3f).Index;
+        Command("/flashlight 2");
+        Host.Run(300);
+        Host.Press(73);
+        Assert.True(Task.Run(() => Host.Run(2000)).Wait(10000));
+        Assert.NotNull(Host.Entity(theirs.Handle));
     }
 
     [Fact]

@@ -18,8 +18,9 @@ public class HandsTests : LeoTest
         Command("/hu");
         Host.Run(200);
         Assert.False(Me.PlayingAnyAnim);
+        Host.Press(303);
         Host.Hold(303, true);
-        Host.Frame();
+        Host.Run(800);
         Host.Hold(303, false);
         Host.Run(300);
         Assert.True(Me.PlayingAnim("missminuteman_1ig_2", "handsup_base"));

@@ -52,6 +52,11 @@ public class VehicleTests : LeoTest
         Command("/spotlight");
         Host.Run(200);
         Assert.Equal(1f, Host.Lights.Single()[0].X, 2);
+        API.TaskLeaveVehicle(Me.Handle, car.Handle, 0);
+        Host.Run(100);
+        Assert.False(car.Fullbeam);
+        Assert.Empty(Host.Lights);
+        Assert.DoesNotContain(Host.Log, l => l.StartsWith("script error"));
     }
 
     [Fact]

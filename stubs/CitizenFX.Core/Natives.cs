@@ -72,7 +72,8 @@ namespace CitizenFX.Core.Native
         public static void DetachEntity(int entity, bool p1, bool collision) { if (E(entity) != null) E(entity).AttachedTo = 0; }
         public static int CreateObject(int model, float x, float y, float z, bool network, bool mission, bool door) => Host.Create("object", (uint)model, new Vector3(x, y, z)).Handle;
         public static int CreateWeaponObject(uint weapon, int ammo, float x, float y, float z, bool showModel, float scale, int model) => Host.Create("object", weapon, new Vector3(x, y, z)).Handle;
-        public static void DeleteEntity(ref int entity) { Host.Entities.Remove(entity); entity = 0; }
+        // A networked entity that another client owns is not deleted.
+        public static void DeleteEntity(ref int entity) { if (NetworkHasControlOfEntity(entity)) Host.Entities.Remove(entity); entity = 0; }
         public static void DeleteObject(ref int entity) => DeleteEntity(ref entity);
         public static int GetClosestObjectOfType(float x, float y, float z, float radius, uint model, bool mission, bool p6, bool p7)
         {

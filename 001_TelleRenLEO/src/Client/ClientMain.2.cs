@@ -81,7 +81,7 @@ namespace CyreZo.Client
                 rot = RotAnglesToVec(camRot.Z, camRot.X);
             }
 
-            if (Game.Player.Handle == NetworkGetEntityOwner(vehicle) || GetPedInVehicleSeat(Game.PlayerPed.CurrentVehicle.Handle, 0) == Game.PlayerPed.Handle)
+            if (Game.Player.Handle == NetworkGetEntityOwner(vehicle) || GetPedInVehicleSeat(vehicle, 0) == Game.PlayerPed.Handle)
             {
                 pos = GetOffsetFromEntityInWorldCoords(vehicle, os.X, os.Y, os.Z);
                 SetVehicleFullbeam(vehicle, true);
@@ -295,11 +295,13 @@ namespace CyreZo.Client
             Tick -= FlashLightTick;
             Tick -= PointTick;
             Tick -= AnimTick;
+            int lastObject = 0;
             while (true)
             {
                 int flashlightObject = GetClosestObjectOfType(playerPed.Position.X, playerPed.Position.Y, playerPed.Position.Z, 0.5f, (uint)GetHashKey("prop_bd_flashlight_01"), false, false, false);
-                if (flashlightObject > 0 && DoesEntityExist(flashlightObject))
+                if (flashlightObject > 0 && flashlightObject != lastObject && DoesEntityExist(flashlightObject))
                 {
+                    lastObject = flashlightObject;
                     DeleteEntity(ref flashlightObject);
                     continue;
                 }

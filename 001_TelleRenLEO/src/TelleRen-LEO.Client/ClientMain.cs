@@ -71,7 +71,7 @@ namespace CyreZo.Client
         }
         private async Task CuffedTick()
         {
-            if (Game.Player.State.Get("isCuffed"))
+            if (Game.Player.State.Get("isCuffed") == true)
             {
                 DisableControlAction(0, 140, true);
                 DisableControlAction(0, 141, true);
@@ -119,7 +119,7 @@ namespace CyreZo.Client
             if (p.Item1 != null && p.Item2 < 1.0 && !p.Item1.Character.IsInVehicle())
             {
                 var target = p.Item1;
-                if (target.State.Get("isCuffed"))
+                if (target.State.Get("isCuffed") == true)
                 {
                     Vector3 pos = GetOffsetFromEntityInWorldCoords(target.Character.Handle, 0f, -0.7f, 0f);
                     TaskGoStraightToCoord(Game.PlayerPed.Handle, pos.X, pos.Y, pos.Z, 0.7f, -1, target.Character.Heading, 0.33f);

@@ -24,7 +24,7 @@ namespace CyreZo.Client
             Vector3 pos = GetOffsetFromEntityInWorldCoords(Game.PlayerPed.Handle, 0f, -1f, 0f);
             Vector3 enemyPos = GetEntityCoords(targetPed, false);
             double backDist = Vdist2(enemyPos.X, enemyPos.Y, enemyPos.Z, pos.X, pos.Y, pos.Z);
-            pos = GetOffsetFromEntityInWorldCoords(targetPed, 0f, 1f, 0f);
+            pos = GetOffsetFromEntityInWorldCoords(Game.PlayerPed.Handle, 0f, 1f, 0f);
             double frontDist = Vdist2(enemyPos.X, enemyPos.Y, enemyPos.Z, pos.X, pos.Y, pos.Z);
             if (backDist < frontDist)
             {
@@ -369,7 +369,7 @@ namespace CyreZo.Client
                 HandsUpKneelToggle();
                 await Delay(500);
             }
-            else if (IsUsingKeyboard(0) && IsControlPressed(0, config.GetIntValue("settings", "handsUpKey", 303)) && !IsControlPressed(0, config.GetIntValue("settings", "kneelActivatorKey", 19)))
+            else if (IsUsingKeyboard(0) && IsControlJustPressed(0, config.GetIntValue("settings", "handsUpKey", 303)) && !IsControlPressed(0, config.GetIntValue("settings", "kneelActivatorKey", 19)))
             {
                 HandsUpToggle();
                 await Delay(500);
@@ -454,6 +454,7 @@ namespace CyreZo.Client
             CarJack ret = new CarJack();
             Tuple<Player, double> closestPlayer = GetClosestPlayer();
             Player ped = closestPlayer.Item1;
+            if (ped == null || GetVehiclePedIsIn(ped.Character.Handle, false) != vehicle) return null;
             int seat = (int)ped.Character.SeatIndex;
             ret.player = ped.Character.Handle;
             ret.seat = (int)seat;

@@ -42,7 +42,7 @@ namespace CyreZo.Client
                     playerGrabbed = player;
                     var pos = GetOffsetFromEntityInWorldCoords(player.Character.Handle, -0.25f, -0.47f, 0.0f);
 
-                    if ((bool)Players[player.ServerId].State.Get("isCuffed"))
+                    if (Players[player.ServerId].State.Get("isCuffed") == true)
                     {
                         pos = GetOffsetFromEntityInWorldCoords(player.Character.Handle, -0.25f, -0.27f, 0.0f);
                     }
