@@ -112,3 +112,23 @@ public class SoundTests : LeoTest
         Assert.Empty(Host.NuiMessages);
     }
 }
+
+public class SettingsTests : ResourceTest
+{
+    [Fact]
+    public void DottedFractionsReadTheSameInACommaCulture()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "settings.ini"), "[settings]\nradius = 1.5\n");
+        Host.ResourceFolders["TelleRen-Settings"] = dir;
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var config = new Config.Reader.iniconfig("TelleRen-Settings", "settings.ini");
+            Assert.Equal(1.5f, config.GetFloatValue("settings", "radius", 0f));
+            Assert.Equal(1.5, config.GetDoubleValue("settings", "radius", 0));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+}

@@ -1,6 +1,7 @@
 using CitizenFX.Core.Native;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -116,7 +117,7 @@ namespace Config.Reader
             {
                 double parseValue;                  
 
-                if(double.TryParse(dict["[" + section + "]" + key], out parseValue))
+                if(double.TryParse(dict["[" + section + "]" + key], NumberStyles.Float, CultureInfo.InvariantCulture, out parseValue))
                 { 
                     return parseValue;
                 } else
@@ -139,7 +140,7 @@ namespace Config.Reader
             {
                 float parseValue;
 
-                if (float.TryParse(dict["[" + section + "]" + key], out parseValue))
+                if (float.TryParse(dict["[" + section + "]" + key], NumberStyles.Float, CultureInfo.InvariantCulture, out parseValue))
                 {
                     return parseValue;
                 }
