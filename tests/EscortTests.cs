@@ -89,6 +89,8 @@ public class EscortTests : LeoTest
         Host.Run(500);
         Command("/seat");
         Assert.True(Notified("Seat is occupied"));
+        Host.Run(1500);
+        Assert.Empty(Sent("TelleRen-LEO:EnterVehicle"));
     }
 
     [Fact]

@@ -56,7 +56,7 @@ public class GearTests : LeoTest
     public void CopIdlePlaysAnEntryWhenStillStopsOnWalkingAndTogglesOff()
     {
         var entries = JArray.Parse(File.ReadAllText(Path.Combine(Root, "CopAnims.json")));
-        SeedWhere(r => { r.Next(15000, 45000); return !(bool)entries[r.Next(0, entries.Count - 1)]["isScenario"]!; });
+        SeedWhere(r => { r.Next(15000, 45000); return !(bool)entries[r.Next(0, entries.Count)]["isScenario"]!; });
         Command("/copidle");
         Host.Run(4000);
         Assert.Contains(entries, e => Me.PlayingAnim((string)e["dict"]!, (string)e["anim"]!));
@@ -73,7 +73,7 @@ public class GearTests : LeoTest
     [Fact]
     public void CopIdleGoesOnAfterAScenarioEntry()
     {
-        SeedWhere(r => { r.Next(15000, 45000); if (r.Next(0, 5) != 0) return false; r.Next(1500, 3500); r.Next(15000, 45000); return r.Next(0, 5) == 1; });
+        SeedWhere(r => { r.Next(15000, 45000); if (r.Next(0, 6) != 0) return false; r.Next(1500, 3500); r.Next(15000, 45000); return r.Next(0, 6) == 1; });
         Command("/copidle");
         Host.Run(4000);
         Assert.Equal("WORLD_HUMAN_COP_IDLES", Me.Scenario);

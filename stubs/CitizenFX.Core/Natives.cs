@@ -223,6 +223,7 @@ namespace CitizenFX.Core.Native
         public static bool IsDisabledControlJustPressed(int group, int control) => Host.JustPressed.Contains(control);
         public static bool IsPauseMenuActive() => Host.PauseMenu;
         public static bool IsScreenFadingIn() => false;
+        public static bool IsScreenFadingOut() => false;
 
         // camera, light, voice and shape tests
         public static Vector3 GetGameplayCamRot(int order) => Host.CamRot;

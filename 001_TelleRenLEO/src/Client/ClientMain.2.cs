@@ -10,6 +10,7 @@ namespace CyreZo.Client
     {
         public async void Spotlight()
         {
+            if (spotlightOn) return;
             if ((IsPedInAnyVehicle(Game.PlayerPed.Handle, true)
                 && GetPedInVehicleSeat(Game.PlayerPed.CurrentVehicle.Handle, -1) == Game.PlayerPed.Handle
                 && Game.PlayerPed.CurrentVehicle.ClassType != VehicleClass.Helicopters
@@ -202,7 +203,7 @@ namespace CyreZo.Client
             {
                 if (arguments != null && arguments.Count == 1)
                 {
-                    FlashLightStart(int.Parse(arguments[0].ToString()));
+                    FlashLightStart(int.TryParse(arguments[0].ToString(), out int view) ? view : 1);
                 }
                 else
                 {

@@ -49,7 +49,7 @@ namespace CyreZo.Client
             if (arguments != null && arguments.Count == 1)
             {
                 string arg1 = arguments.First().ToString().ToLower();
-                FlashLightStart(int.Parse(arguments[0].ToString()));
+                FlashLightStart(int.TryParse(arg1, out int view) ? view : 1);
             }
             else
             {

@@ -136,6 +136,7 @@ namespace CyreZo.Client
                     TriggerServerEvent("TelleRen-LEO:GetUnCuffed", target.ServerId);
                     await Delay(1000);
                     await Delay(350);
+                    await LoadAnim("mp_arresting");
                     TaskPlayAnim(Game.PlayerPed.Handle, "mp_arresting", "a_uncuff", 8f, -8f, -1, 0, 0, false, false, false);
                     await Delay(1500);
                     TriggerServerEvent("TelleRen-LEO-Server:SoundToCoords", Game.PlayerPed.Position.X, Game.PlayerPed.Position.Y, Game.PlayerPed.Position.Z, 20f, "handcuffsOff", 0.75f);
@@ -242,9 +243,9 @@ namespace CyreZo.Client
                 }
                 Game.PlayerPed.Task.AchieveHeading(target.Character.Heading, 0);
                 await Delay(1000);
-                FreezeEntityPosition(Game.Player.Handle, true);
+                FreezeEntityPosition(Game.PlayerPed.Handle, true);
                 TaskPlayAnim(Game.PlayerPed.Handle, "frisk@animation", "frisk_clip", 2f, 8f, 8000, 1, -1, false, false, false);
-                FreezeEntityPosition(Game.Player.Handle, false);
+                FreezeEntityPosition(Game.PlayerPed.Handle, false);
                 TriggerServerEvent("TelleRen-LEO:BroadcastMessage", config.GetStringValue("locales","frisk","You are being searched, WDIF?"));
                 await Delay(7000);
                 TriggerServerEvent("TelleRen-LEO:BroadcastMessage", config.GetStringValue("locales", "frisk", "You are being searched, WDIF?"));

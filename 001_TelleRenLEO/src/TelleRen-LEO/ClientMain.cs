@@ -440,7 +440,7 @@ namespace CyreZo.Client
             int entity = GetEntityFromStateBagName(bagName);
             if (!DoesEntityExist(entity))
             {
-                var index1 = spotlights.FindIndex(spotlight => spotlight.entity == entity);
+                var index1 = spotlights.FindIndex(spotlight => "entity:" + spotlight.entity == bagName);
                 if (index1 != -1)
                 {
                     spotlights.RemoveAt(index1);

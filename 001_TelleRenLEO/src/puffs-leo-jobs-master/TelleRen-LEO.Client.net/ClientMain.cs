@@ -36,7 +36,7 @@ namespace CyreZo.Client
                 {
                     cycleTime = API.GetRandomIntInRange(15000, 45000);
                     idleTimer = API.GetGameTimer();
-                    currentanim = CopAnims[API.GetRandomIntInRange(0, CopAnims.Count - 1)];
+                    currentanim = CopAnims[API.GetRandomIntInRange(0, CopAnims.Count)];
                     Game.PlayerPed.Task.ClearAll();
                     await Delay(API.GetRandomIntInRange(1500, 3500));
                     if (currentanim.isScenario)
@@ -275,7 +275,7 @@ namespace CyreZo.Client
                 int veh = GetClosestVehicle(10);
                 int door = GetClosestVehicleDoor(veh, true);
                 Player p = this.playerGrabbed;
-                if (p != null && !p.Character.IsInVehicle())
+                if (p != null && veh > -1 && door > -1 && !p.Character.IsInVehicle())
                 {
                     grabbed = false;
                     TriggerServerEvent("TelleRen-LEO:GetUngrabbed", p.ServerId);

@@ -189,7 +189,7 @@ namespace QuabeDex.Client
         #region render and scanning menu items and clicked
         private void RenderMenu(MenuItem item = null)
         {
-            if (!IsPauseMenuActive() && !IsScreenFadingIn() && !IsScreenFadingIn())
+            if (!IsPauseMenuActive() && !IsScreenFadingIn() && !IsScreenFadingOut())
             { 
                 SetNuiFocus(false, false);
                 if (item == null)
@@ -397,7 +397,7 @@ namespace QuabeDex.Client
             catch (Exception ex)
             {
                 Debug.WriteLine(ex.Message + ex.StackTrace);
-                menuItems = null;
+                menuItems = new List<MenuItem>();
             }
 
 

@@ -100,6 +100,7 @@ namespace CyreZo.Client
                 } else
                 {
                     //not close enough!
+                    grabbed = false;
                 }
             }
         }
