@@ -1,3 +1,4 @@
+using System.Globalization;
 using CitizenFX.Core;
 using CitizenFX.Core.Stub;
 using Newtonsoft.Json.Linq;
@@ -121,14 +122,14 @@ public class SettingsTests : ResourceTest
         var dir = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllText(Path.Combine(dir, "settings.ini"), "[settings]\nradius = 1.5\n");
         Host.ResourceFolders["TelleRen-Settings"] = dir;
-        var culture = System.Globalization.CultureInfo.CurrentCulture;
-        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         try
         {
             var config = new Config.Reader.iniconfig("TelleRen-Settings", "settings.ini");
             Assert.Equal(1.5f, config.GetFloatValue("settings", "radius", 0f));
             Assert.Equal(1.5, config.GetDoubleValue("settings", "radius", 0));
         }
-        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 }
