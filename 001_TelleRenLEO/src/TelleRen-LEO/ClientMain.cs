@@ -167,7 +167,7 @@ namespace CyreZo.Client
                     TaskPlayAnim(PlayerPedId(), "ambincarmalepatroltorchbase", "base", 2.0f, 2.5f, -1, 49, 0, false, false, false);
                     break;
                 case 2:
-                    if (FunctionProtection.IsPauseMenuActive() == false)
+                    if (IsPauseMenuActive() == false)
                     {
                         TaskPlayAnim(PlayerPedId(), "amb@world_human_security_shine_torch@male@base", "base", 2.0f, 2.5f, -1, 49, 0, false, false, false);
                     }
