@@ -230,9 +230,9 @@ namespace CyreZo.Client
                         {
                             await utils.LoadModel("prop_barrier_wat_03a");
                             CreateOvalProps(vehicle.Handle, 50, 3.0F, 10.0F);
-                            if (sz == -1)
+                            if (speedZone == -1)
                             {
-                                sz = AddSpeedZoneForCoord(vehicle.Position.X, vehicle.Position.Y, vehicle.Position.Z, 25, 6.0f, false);
+                                speedZone = AddSpeedZoneForCoord(vehicle.Position.X, vehicle.Position.Y, vehicle.Position.Z, 25, 6.0f, false);
                             }
 
                             while (vehicle.IsSirenActive)
@@ -240,17 +240,17 @@ namespace CyreZo.Client
                                 CreateOvalProps(vehicle.Handle, 50, 3.0F, 10.0F);
                                 if (vehicle.Speed == 0.0F)
                                 {
-                                    if (sz == -1)
+                                    if (speedZone == -1)
                                     {
-                                        sz = AddSpeedZoneForCoord(vehicle.Position.X, vehicle.Position.Y, vehicle.Position.Z, 25, 6.0f, false);
+                                        speedZone = AddSpeedZoneForCoord(vehicle.Position.X, vehicle.Position.Y, vehicle.Position.Z, 25, 6.0f, false);
                                     }
                                 }
                                 else if(vehicle.Speed > 0.0F)
                                 {
-                                    if (sz > -1)
+                                    if (speedZone > -1)
                                     {
-                                        RemoveSpeedZone(sz);
-                                        sz = -1;
+                                        RemoveSpeedZone(speedZone);
+                                        speedZone = -1;
                                     }
                                 }
                                 await Delay(0);
@@ -262,8 +262,8 @@ namespace CyreZo.Client
                             DeleteObject(ref pullProps);
                         }
                         avoidProps.Clear();
-                        RemoveSpeedZone(sz);
-                        sz = -1;
+                        RemoveSpeedZone(speedZone);
+                        speedZone = -1;
                     }
                 }
             }

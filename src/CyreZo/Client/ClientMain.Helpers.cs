@@ -212,7 +212,7 @@ namespace CyreZo.Client
                 duration = 9999999;
             }
             displayText = text;
-            tc = color;
+            textColor = color;
             while (GetGameTimer() - startTimer < duration && displaying)
             {
                 await Delay(100);
@@ -228,7 +228,7 @@ namespace CyreZo.Client
             SetTextWrap(0.5f, 0.95f);
             SetTextScale(0.7f, 0.7f);
             SetTextJustification(2);
-            SetTextColour(tc.r, tc.g, tc.b, tc.a);
+            SetTextColour(textColor.r, textColor.g, textColor.b, textColor.a);
             SetTextOutline();
             BeginTextCommandDisplayText("STRING");
             AddTextComponentSubstringPlayerName(displayText);

@@ -29,7 +29,7 @@ namespace CyreZo.Client
                 AttachEntityToEntity(spotobj, vehicle, GetEntityBoneIndexByName(vehicle, "windscreen"), -1f, 0.2f, 0f, 0f, 0f, 0f, false, false, false, false, 2, true);
                 Vector3 objectPosition = GetEntityCoords(spotobj, false);
                 DeleteEntity(ref spotobj);
-                os = GetOffsetFromEntityGivenWorldCoords(vehicle, objectPosition.X, objectPosition.Y, objectPosition.Z);
+                spotlightOffset = GetOffsetFromEntityGivenWorldCoords(vehicle, objectPosition.X, objectPosition.Y, objectPosition.Z);
                 Tick += SpotlightTick;
             }
             else if ((IsPedInAnyVehicle(Game.PlayerPed.Handle, true)
@@ -48,7 +48,7 @@ namespace CyreZo.Client
                 AttachEntityToEntity(spotobj, vehicle, GetEntityBoneIndexByName(vehicle, "windscreen"), 1f, 0.2f, 0f, 0f, 0f, 0f, false, false, false, false, 2, true);
                 Vector3 objectPosition = GetEntityCoords(spotobj, false);
                 DeleteEntity(ref spotobj);
-                os = GetOffsetFromEntityGivenWorldCoords(vehicle, objectPosition.X, objectPosition.Y, objectPosition.Z);
+                spotlightOffset = GetOffsetFromEntityGivenWorldCoords(vehicle, objectPosition.X, objectPosition.Y, objectPosition.Z);
                 Tick += SpotlightTick;
             }
         }
@@ -84,7 +84,7 @@ namespace CyreZo.Client
 
             if (Game.Player.Handle == NetworkGetEntityOwner(vehicle) || GetPedInVehicleSeat(vehicle, 0) == Game.PlayerPed.Handle)
             {
-                pos = GetOffsetFromEntityInWorldCoords(vehicle, os.X, os.Y, os.Z);
+                pos = GetOffsetFromEntityInWorldCoords(vehicle, spotlightOffset.X, spotlightOffset.Y, spotlightOffset.Z);
                 SetVehicleFullbeam(vehicle, true);
                 DrawSpotLightWithShadow(pos.X, pos.Y, pos.Z, rot.X, rot.Y, rot.Z, 255, 229, 173, 150f, 25f, 5f, 10f, 100f, 0);
 
@@ -292,7 +292,7 @@ namespace CyreZo.Client
             Ped playerPed = player.Character;
 
             playerPed.Task.ClearSecondary();
-            DeleteEntity(ref fl);
+            DeleteEntity(ref flashlightProp);
             Tick -= FlashLightTick;
             Tick -= PointTick;
             Tick -= AnimTick;

@@ -22,13 +22,13 @@ namespace CyreZo.Client
             else if (Game.PlayerPed.IsWalking || Game.PlayerPed.IsRunning || Game.PlayerPed.IsSprinting || Game.PlayerPed.IsJumping || Game.PlayerPed.IsDead || Game.PlayerPed.CurrentVehicle != null)
             {
                 idleTimer = 0;
-                if (currentanim != null && API.IsEntityPlayingAnim(Game.PlayerPed.Handle, currentanim.dict, currentanim.anim, 51))
+                if (currentCopAnim != null && API.IsEntityPlayingAnim(Game.PlayerPed.Handle, currentCopAnim.dict, currentCopAnim.anim, 51))
                 {
-                    API.StopAnimTask(Game.PlayerPed.Handle, currentanim.dict, currentanim.anim, 1.5f);
+                    API.StopAnimTask(Game.PlayerPed.Handle, currentCopAnim.dict, currentCopAnim.anim, 1.5f);
                 }
                 cycleTime = API.GetRandomIntInRange(1500, 3500);
                 currentAnim = "";
-                currentanim = null;
+                currentCopAnim = null;
             }
             else
             {
@@ -36,23 +36,23 @@ namespace CyreZo.Client
                 {
                     cycleTime = API.GetRandomIntInRange(15000, 45000);
                     idleTimer = API.GetGameTimer();
-                    currentanim = CopAnims[API.GetRandomIntInRange(0, CopAnims.Count)];
+                    currentCopAnim = CopAnims[API.GetRandomIntInRange(0, CopAnims.Count)];
                     Game.PlayerPed.Task.ClearAll();
                     await Delay(API.GetRandomIntInRange(1500, 3500));
-                    if (currentanim.isScenario)
+                    if (currentCopAnim.isScenario)
                     {
-                        API.TaskStartScenarioInPlace(Game.PlayerPed.Handle, currentanim.dict, 0, true);
+                        API.TaskStartScenarioInPlace(Game.PlayerPed.Handle, currentCopAnim.dict, 0, true);
                     }
                     else
                     {
-                        await LoadAnim(currentanim.dict);
-                        API.TaskPlayAnim(Game.PlayerPed.Handle, currentanim.dict, currentanim.anim, 1.5f, 1.5f, -1, 51, 0f, false, false, false);
-                        API.RemoveAnimDict(currentanim.dict);
+                        await LoadAnim(currentCopAnim.dict);
+                        API.TaskPlayAnim(Game.PlayerPed.Handle, currentCopAnim.dict, currentCopAnim.anim, 1.5f, 1.5f, -1, 51, 0f, false, false, false);
+                        API.RemoveAnimDict(currentCopAnim.dict);
                     }
                 }
                 else
                 {
-                    if (currentanim != null && !(currentanim.isScenario ? API.IsPedUsingScenario(Game.PlayerPed.Handle, currentanim.dict) : API.IsEntityPlayingAnim(Game.PlayerPed.Handle, currentanim.dict, currentanim.anim, 51))) { CopIdleToggle(); }
+                    if (currentCopAnim != null && !(currentCopAnim.isScenario ? API.IsPedUsingScenario(Game.PlayerPed.Handle, currentCopAnim.dict) : API.IsEntityPlayingAnim(Game.PlayerPed.Handle, currentCopAnim.dict, currentCopAnim.anim, 51))) { CopIdleToggle(); }
                 }
             }
         }

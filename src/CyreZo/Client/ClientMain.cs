@@ -40,8 +40,8 @@ namespace CyreZo.Client
         int soundTimer = 0;
         string currentAnim = "";
         bool copIdleAnims = false;
-        int anim = -1;
-        int fl = -1;
+        int flashlightView = -1;
+        int flashlightProp = -1;
         bool isFlashlightReset = false;
         bool pointing = false;
         bool ragdolled = false;
@@ -56,23 +56,23 @@ namespace CyreZo.Client
         int spotobj = -1;
         Vector3 rot = Vector3.Zero;
         Vector3 pos = Vector3.Zero;
-        Vector3 os = Vector3.Zero;
+        Vector3 spotlightOffset = Vector3.Zero;
         int gVeh = -1;
         float idleTimer = 0.0f;
         int cycleTime = 10000;
 
         public List<CopAnim> CopAnims = new List<CopAnim>();
         List<int> avoidProps = new List<int>();
-        int sz = -1;
+        int speedZone = -1;
         float angle = 0.0f;
         float voiceDistance = -1f;
         string DesyncKey = "";
         bool isStarted = false;
         bool desynced = false;
-        CopAnim currentanim = null;
+        CopAnim currentCopAnim = null;
         bool displaying = false;
         string displayText = "";
-        TextColor tc = new TextColor(255, 255, 255, 255);
+        TextColor textColor = new TextColor(255, 255, 255, 255);
         public ClientMain()
         {
             EventHandlers["TelleRen-LEO:StartScript"] += new Action<string>(StartScript);
@@ -150,12 +150,12 @@ namespace CyreZo.Client
 
         async void FlashLightStart(int view)
         {
-            anim = view - 1;
-            if (!DoesEntityExist(fl))
+            flashlightView = view - 1;
+            if (!DoesEntityExist(flashlightProp))
             {
                 await LoadModel(GetHashKey("prop_bd_flashlight_01"));
-                fl = CreateObject(GetHashKey("prop_bd_flashlight_01"), Game.PlayerPed.Position.X, Game.PlayerPed.Position.Y, Game.PlayerPed.Position.Z, true, true, true);
-                AttachEntityToEntity(fl, PlayerPedId(), GetPedBoneIndex(PlayerPedId(), 18905), 0.24208291f, 0.018281767f, 0.05752498f, -14.181157f, -2.1490257f, 91.52197f, true, true, false, true, 1, true);
+                flashlightProp = CreateObject(GetHashKey("prop_bd_flashlight_01"), Game.PlayerPed.Position.X, Game.PlayerPed.Position.Y, Game.PlayerPed.Position.Z, true, true, true);
+                AttachEntityToEntity(flashlightProp, PlayerPedId(), GetPedBoneIndex(PlayerPedId(), 18905), 0.24208291f, 0.018281767f, 0.05752498f, -14.181157f, -2.1490257f, 91.52197f, true, true, false, true, 1, true);
                 isFlashlightReset = false;
                 Tick += FlashLightTick;
                 Tick += AnimTick;
@@ -184,10 +184,10 @@ namespace CyreZo.Client
         {
             if (IsControlJustPressed(0, config.GetIntValue("settings", "flashlightSwapKey", 79)))
             {
-                anim++;
-                if (anim > 2)
-                    anim = 0;
-                FlashLightStart(anim + 1);
+                flashlightView++;
+                if (flashlightView > 2)
+                    flashlightView = 0;
+                FlashLightStart(flashlightView + 1);
             }
             if (IsControlJustPressed(0, 73))
             {
@@ -199,17 +199,17 @@ namespace CyreZo.Client
         {
             if (!isFlashlightReset)
             {
-                if (anim == 2 && (Game.PlayerPed.IsAiming) && !aiming)
+                if (flashlightView == 2 && (Game.PlayerPed.IsAiming) && !aiming)
                 {
-                    AttachEntityToEntity(fl, PlayerPedId(), GetPedBoneIndex(PlayerPedId(), 18905), 0.14111157f, -0.053707782f, 0.0068263263f, -0.31399056f, 6.0295277f, 35.11419f, true, true, false, true, 1, true);
+                    AttachEntityToEntity(flashlightProp, PlayerPedId(), GetPedBoneIndex(PlayerPedId(), 18905), 0.14111157f, -0.053707782f, 0.0068263263f, -0.31399056f, 6.0295277f, 35.11419f, true, true, false, true, 1, true);
                     aiming = true;
                 }
-                else if (anim == 2 && !Game.PlayerPed.IsAiming && aiming)
+                else if (flashlightView == 2 && !Game.PlayerPed.IsAiming && aiming)
                 {
-                    AttachEntityToEntity(fl, PlayerPedId(), GetPedBoneIndex(PlayerPedId(), 18905), 0.24208291f, 0.018281767f, 0.05752498f, -14.181157f, -2.1490257f, 91.52197f, true, true, false, true, 1, true);
+                    AttachEntityToEntity(flashlightProp, PlayerPedId(), GetPedBoneIndex(PlayerPedId(), 18905), 0.24208291f, 0.018281767f, 0.05752498f, -14.181157f, -2.1490257f, 91.52197f, true, true, false, true, 1, true);
                     aiming = false;
                 }
-                if (((anim == 2 || Game.PlayerPed.Weapons.Current == WeaponHash.Unarmed) && !Game.PlayerPed.IsInWater && !Game.PlayerPed.IsInVehicle()) == false || DoesEntityExist(fl) == false)
+                if (((flashlightView == 2 || Game.PlayerPed.Weapons.Current == WeaponHash.Unarmed) && !Game.PlayerPed.IsInWater && !Game.PlayerPed.IsInVehicle()) == false || DoesEntityExist(flashlightProp) == false)
                 {
 
                     StopFlashLight();
@@ -219,16 +219,16 @@ namespace CyreZo.Client
                 {
                     ragdolled = true;
                 }
-                else if (anim == 0 && !IsEntityPlayingAnim(PlayerPedId(), "ambincarmalepatroltorchbase", "base", 49))
+                else if (flashlightView == 0 && !IsEntityPlayingAnim(PlayerPedId(), "ambincarmalepatroltorchbase", "base", 49))
                 {
                     FlashLightStart(1);
 
                 }
-                else if (anim == 1 && !IsEntityPlayingAnim(PlayerPedId(), "amb@world_human_security_shine_torch@male@base", "base", 49))
+                else if (flashlightView == 1 && !IsEntityPlayingAnim(PlayerPedId(), "amb@world_human_security_shine_torch@male@base", "base", 49))
                 {
                     FlashLightStart(2);
                 }
-                else if ((anim == 2 && ragdolled) || (anim == 2 && !IsPedPointing(PlayerPedId())))
+                else if ((flashlightView == 2 && ragdolled) || (flashlightView == 2 && !IsPedPointing(PlayerPedId())))
                 {
                     await Delay(100);
                     FlashLightStart(3);
@@ -241,17 +241,17 @@ namespace CyreZo.Client
         }
         async void StopFlashLight()
         {
-            if (anim >= 0)
+            if (flashlightView >= 0)
             {
                 isFlashlightReset = true;
                 TaskPlayAnim(PlayerPedId(), "amb@world_human_security_shine_torch@male@exit", "exit", 2.0f, 2.5f, -1, 50, 0, false, false, false);
                 await Delay(1500);
                 ClearPedTasks(PlayerPedId());
                 SetCurrentPedWeapon(PlayerPedId(), (uint)WeaponHash.Unarmed, true);
-                if (DoesEntityExist(fl))
-                    DeleteObject(ref fl);
+                if (DoesEntityExist(flashlightProp))
+                    DeleteObject(ref flashlightProp);
 
-                anim = -1;
+                flashlightView = -1;
                 aiming = false;
                 FlashLightReset();
 
@@ -499,11 +499,11 @@ namespace CyreZo.Client
                 //stop all anims
                 try
                 {
-                    if (currentanim != null)
+                    if (currentCopAnim != null)
                     {
-                        if (IsEntityPlayingAnim(PlayerPedId(), currentanim.dict, currentanim.anim, 51))
+                        if (IsEntityPlayingAnim(PlayerPedId(), currentCopAnim.dict, currentCopAnim.anim, 51))
                         {
-                            StopAnimTask(PlayerPedId(), currentanim.dict, currentanim.anim, 1.5f);
+                            StopAnimTask(PlayerPedId(), currentCopAnim.dict, currentCopAnim.anim, 1.5f);
                         }
                     }
                 }
