@@ -175,24 +175,24 @@ namespace CyreZo.Client
                 GiveWeaponToPed(Game.PlayerPed.Handle, (uint)playerProp.State.Get("modelHash"), -1, false, true);
                 SetAmmoInClip(Game.PlayerPed.Handle, (uint)playerProp.State.Get("modelHash"), (int)playerProp.State.Get("ammo"));
                 TriggerServerEvent("TelleRen-LEO:RemoveDrop", (int)playerProp.State.Get("ownerId"));
-                int hanPick = (int)playerProp.State.Get("itemId");
-                SetEntityCoords(hanPick, 0f, 0f, -2f, false, false, false, false);
-                DeleteObject(ref hanPick);
+                int pickItem = (int)playerProp.State.Get("itemId");
+                SetEntityCoords(pickItem, 0f, 0f, -2f, false, false, false, false);
+                DeleteObject(ref pickItem);
 
             }
         }
 
-        private async void HandleDrop(int n_ownerId, uint cweap, Vector3 droppos, int netId, int ammo)
+        private async void HandleDrop(int ownerNetId, uint cweap, Vector3 droppos, int netId, int ammo)
         {
-            int ownerId = NetToPed(n_ownerId);
+            int ownerPed = NetToPed(ownerNetId);
             int weap = CreateWeaponObject(cweap, -1, droppos.X, droppos.Y, droppos.Z, true, 1f, 0);
-            AttachEntityToEntity(weap, ownerId, -1, 0.6f, 0.5f, -0.5f, 90f, 20f, 0f, false, true, true, true, 2, false);
+            AttachEntityToEntity(weap, ownerPed, -1, 0.6f, 0.5f, -0.5f, 90f, 20f, 0f, false, true, true, true, 2, false);
             DetachEntity(weap, true, true);
             await Delay(500);
             FreezeEntityPosition(weap, true);
             Vector3 wepPos = GetEntityCoords(weap, false);
-            int leaf2 = CreateObject(400375711, wepPos.X, wepPos.Y, wepPos.Z - 0.2f, false, true, false);
-            Prop prop = new Prop(leaf2);
+            int marker = CreateObject(400375711, wepPos.X, wepPos.Y, wepPos.Z - 0.2f, false, true, false);
+            Prop prop = new Prop(marker);
             prop.State.Set("ammo", ammo, true);
             prop.State.Set("modelHash", (int)cweap, true);
             prop.State.Set("itemId", weap, true);
@@ -201,7 +201,7 @@ namespace CyreZo.Client
             drop.modelHash = cweap;
             drop.itemId = weap;
             drop.ownerId = netId;
-            drop.markerId = leaf2;
+            drop.markerId = marker;
             drop.ammo = ammo;
             dropped.Add(drop);
         }
@@ -453,10 +453,10 @@ namespace CyreZo.Client
         {
             CarJack ret = new CarJack();
             Tuple<Player, double> closestPlayer = GetClosestPlayer();
-            Player ped = closestPlayer.Item1;
-            if (ped == null || GetVehiclePedIsIn(ped.Character.Handle, false) != vehicle) return null;
-            int seat = (int)ped.Character.SeatIndex;
-            ret.player = ped.Character.Handle;
+            Player player = closestPlayer.Item1;
+            if (player == null || GetVehiclePedIsIn(player.Character.Handle, false) != vehicle) return null;
+            int seat = (int)player.Character.SeatIndex;
+            ret.player = player.Character.Handle;
             ret.seat = (int)seat;
             return ret;
         }

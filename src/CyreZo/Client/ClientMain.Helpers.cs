@@ -44,7 +44,7 @@ namespace CyreZo.Client
             }
         }
 
-        private void flostparachute(int source, List<dynamic> arguments, string raw)
+        private void flashlight(int source, List<dynamic> arguments, string raw)
         {
             if (arguments != null && arguments.Count == 1)
             {
@@ -71,7 +71,7 @@ namespace CyreZo.Client
 
         }
 
-        private void breathalyzer(int source, List<dynamic> arguments, string raw)
+        private void setbac(int source, List<dynamic> arguments, string raw)
         {
             if (arguments != null && arguments.Count > 0)
             {
@@ -164,13 +164,13 @@ namespace CyreZo.Client
             Vector3 startpos = playerped.Position;
             Vector3 endpos = playerped.GetOffsetPosition(new Vector3(0.0f, 3f, 0.0f));
             
-            int veh = StartShapeTestCapsule(startpos.X, startpos.Y, startpos.Z, endpos.X, endpos.Y, endpos.Z, 1.2f, 10, playerped.Handle, 7);
+            int shapeTest = StartShapeTestCapsule(startpos.X, startpos.Y, startpos.Z, endpos.X, endpos.Y, endpos.Z, 1.2f, 10, playerped.Handle, 7);
             bool didhit = false;
             Vector3 HitPos = new Vector3();
             Vector3 SurfaceNorm = new Vector3();
 
             int result = -1;
-            GetShapeTestResult(veh, ref didhit, ref HitPos, ref SurfaceNorm, ref result);
+            GetShapeTestResult(shapeTest, ref didhit, ref HitPos, ref SurfaceNorm, ref result);
 
             if (didhit)
             {
@@ -240,11 +240,11 @@ namespace CyreZo.Client
             Vector3 PP = Game.Player.Character.Position;
             float dist = Vdist(PP.X, PP.Y, PP.Z, positionX, positionY, positionZ);
             float per = soundVolume / soundRadius;
-            float battType = soundVolume - (dist * per);
+            float volume = soundVolume - (dist * per);
             if(dist <= soundRadius + 1000f)
             {
-                NuiMessage SendMessage = new NuiMessage("sendSound", battType, soundFile, soundVolume, soundRadius, dist);
-                SendNuiMessage(JsonConvert.SerializeObject(SendMessage));
+                NuiMessage message = new NuiMessage("sendSound", volume, soundFile, soundVolume, soundRadius, dist);
+                SendNuiMessage(JsonConvert.SerializeObject(message));
                 SoundPos = new Vector3(positionX, positionY, positionZ);
                 SoundRadius = soundRadius;
                 soundTimer = GetGameTimer() + 120000;

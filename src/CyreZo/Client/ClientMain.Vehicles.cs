@@ -64,17 +64,17 @@ namespace CyreZo.Client
 
             try
             {
-                string text2 = "";
+                string json = "";
                 string text = API.LoadResourceFile("TelleRen-LEO", "CopAnims.json");
                 if (text != null && text != "")
                 {
                     using (StringReader stringReader = new StringReader(text))
                     {
-                        text2 = stringReader.ReadToEnd();
+                        json = stringReader.ReadToEnd();
                     }
                 }
 
-                List<CopAnim> deserializedModelArray = JsonConvert.DeserializeObject<List<CopAnim>>(text2);
+                List<CopAnim> deserializedModelArray = JsonConvert.DeserializeObject<List<CopAnim>>(json);
                 CopAnims = deserializedModelArray;
             }
             catch (Exception ee)

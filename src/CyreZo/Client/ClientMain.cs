@@ -364,30 +364,30 @@ namespace CyreZo.Client
         public static bool GetPointingIsBlocked()
         {
             bool result = false;
-            float num = GetGameplayCamRelativeHeading() / 90f;
-            float num2 = (float)MathUtil.Clamp(num, -180.0f, 180.0f);
-            num2 += 180.0f;
-            num2 /= 360f;
-            float num3 = 0.4f * num2 + 0.3f;
-            Vector3 v = new Vector3(-0.2f, num3, 0.6f);
-            Vector3 angles = new Vector3(0f, 0f, num);
+            float camHeading = GetGameplayCamRelativeHeading() / 90f;
+            float headingRatio = MathUtil.Clamp(camHeading, -180.0f, 180.0f);
+            headingRatio += 180.0f;
+            headingRatio /= 360f;
+            float forward = 0.4f * headingRatio + 0.3f;
+            Vector3 v = new Vector3(-0.2f, forward, 0.6f);
+            Vector3 angles = new Vector3(0f, 0f, camHeading);
             Vector3 v2 = Vector3.Zero;
-            float num4 = (float)Math.Cos(angles.X);
-            float num5 = (float)Math.Sin(angles.X);
+            float cos = (float)Math.Cos(angles.X);
+            float sin = (float)Math.Sin(angles.X);
             v2.X = v.X;
-            v2.Y = num4 * v.Y - num5 * v.Z;
-            v2.Z = num5 * v.Y + num4 * v.Z;
+            v2.Y = cos * v.Y - sin * v.Z;
+            v2.Z = sin * v.Y + cos * v.Z;
             v = v2;
-            num4 = (float)Math.Cos(angles.Y);
-            num5 = (float)Math.Sin(angles.Y);
-            v2.X = num4 * v.X + num5 * v.Z;
+            cos = (float)Math.Cos(angles.Y);
+            sin = (float)Math.Sin(angles.Y);
+            v2.X = cos * v.X + sin * v.Z;
             v2.Y = v.Y;
-            v2.Z = num4 * v.Z - num5 * v.X;
+            v2.Z = cos * v.Z - sin * v.X;
             v = v2;
-            num4 = (float)Math.Cos(angles.Z);
-            num5 = (float)Math.Sin(angles.Z);
-            v2.X = num4 * v.X - num5 * v.Y;
-            v2.Y = num5 * v.X + num4 * v.Y;
+            cos = (float)Math.Cos(angles.Z);
+            sin = (float)Math.Sin(angles.Z);
+            v2.X = cos * v.X - sin * v.Y;
+            v2.Y = sin * v.X + cos * v.Y;
             v2.Z = v.Z;
             v = v2;
             Vector3 source = GetOffsetFromEntityInWorldCoords(PlayerPedId(), v.X, v.Y, v.Z);
@@ -479,11 +479,10 @@ namespace CyreZo.Client
         }
         public Vector3 RotAnglesToVec(float z, float x)
         {
-            float num = (float)((double)z * 3.1415926535897931 / 180.0);
-            float num2 = (float)((double)x * 3.1415926535897931 / 180.0);
-            float num3 = System.Math.Abs((float)System.Math.Cos((double)num2));
-            Vector3 result = new Vector3(-((float)System.Math.Sin((double)num) * num3), (float)System.Math.Cos((double)num) * num3, (float)System.Math.Sin((double)num2));
-            return result;
+            float zRadians = (float)(z * Math.PI / 180.0);
+            float xRadians = (float)(x * Math.PI / 180.0);
+            float xCos = Math.Abs((float)Math.Cos(xRadians));
+            return new Vector3(-((float)Math.Sin(zRadians) * xCos), (float)Math.Cos(zRadians) * xCos, (float)Math.Sin(xRadians));
         }
         void CopIdleToggle()
         {
