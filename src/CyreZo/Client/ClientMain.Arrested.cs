@@ -64,8 +64,8 @@ namespace CyreZo.Client
                 if (!resisted)
                 {
                     await LoadModel(GetHashKey("p_cs_cuffs_02_s"));
-                    var playerPed = PlayerPed.Position;
-                    cuffObject = CitizenFX.Core.Native.API.CreateObject(GetHashKey("p_cs_cuffs_02_s"), playerPed.X, playerPed.Y, playerPed.Z, true, true, true);
+                    var playerPos = PlayerPed.Position;
+                    cuffObject = CitizenFX.Core.Native.API.CreateObject(GetHashKey("p_cs_cuffs_02_s"), playerPos.X, playerPos.Y, playerPos.Z, true, true, true);
                     var netId = ObjToNet(cuffObject);
                     SetNetworkIdExistsOnAllMachines(netId, true);
                     SetNetworkIdCanMigrate(netId, false);

@@ -162,8 +162,7 @@ namespace CyreZo.Client
             while (true)
             {
                 count++;
-                int i = -1;
-                i = GetClosestObjectOfType(Game.PlayerPed.Position.X, Game.PlayerPed.Position.Y, Game.PlayerPed.Position.Z, 1.0f, (uint)GetHashKey("p_cs_cuffs_02_s"), false, false, false);
+                int i = GetClosestObjectOfType(Game.PlayerPed.Position.X, Game.PlayerPed.Position.Y, Game.PlayerPed.Position.Z, 1.0f, (uint)GetHashKey("p_cs_cuffs_02_s"), false, false, false);
                 if (i <= 0 || count > 10)
                 {
                     break;

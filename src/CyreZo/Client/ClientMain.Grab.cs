@@ -18,8 +18,7 @@ namespace CyreZo.Client
                 var target = playerGrabbed;
                 if (target != null && !target.Character.IsInVehicle())
                 {
-                    var player = target;
-                    TriggerServerEvent("TelleRen-LEO:GetUngrabbed", player.ServerId);
+                    TriggerServerEvent("TelleRen-LEO:GetUngrabbed", target.ServerId);
                     DetachEntity(Game.PlayerPed.Handle, true, true);
                     grabbed = false;
                     walking = false;
@@ -50,7 +49,7 @@ namespace CyreZo.Client
                     TaskGoStraightToCoord(Game.PlayerPed.Handle, pos.X, pos.Y, pos.Z, 0.7f, -1, player.Character.Heading, 0.33f);
                     var timer = GetGameTimer();
 
-                    while (GetScriptTaskStatus(Game.PlayerPed.Handle, (uint)0x55966344) < 3)
+                    while (GetScriptTaskStatus(Game.PlayerPed.Handle, 0x55966344) < 3)
                     {
                         await Delay(100);
                         if (GetGameTimer() - timer > 8000)

@@ -164,7 +164,7 @@ namespace CyreZo.Client
             Prop playerProp = new Prop(handle);
             if (playerProp.State.Get("modelHash") != null)
             {
-                SetCurrentPedWeapon(Game.PlayerPed.Handle, 2725352035, true);
+                SetCurrentPedWeapon(Game.PlayerPed.Handle, (uint)WeaponHash.Unarmed, true);
                 playerPed.Task.ClearAllImmediately();
                 Game.PlayerPed.Task.RunTo(GetOffsetFromEntityInWorldCoords(handle, 0f, -0.6f, 0f), false);
                 await Delay(1000);
@@ -273,9 +273,8 @@ namespace CyreZo.Client
         {
             if (avoidProps.Count == 0)
             {
-                int propNum = numProps;
-                double increment = (Math.PI * 2.0f) / propNum;
-                for (int i = 0; i < propNum; i++)
+                double increment = (Math.PI * 2.0f) / numProps;
+                for (int i = 0; i < numProps; i++)
                 {
                     double angle = i * increment;
                     float x = (float)Math.Cos(angle) * radiusX;
@@ -292,9 +291,8 @@ namespace CyreZo.Client
             }
             else
             {
-                int propNum = numProps;
-                double increment = (Math.PI * 2.0f) / propNum;
-                for (int i = 0; i < propNum; i++)
+                double increment = (Math.PI * 2.0f) / numProps;
+                for (int i = 0; i < numProps; i++)
                 {
                     double angle = i * increment;
                     float x = (float)Math.Cos(angle) * radiusX;
@@ -397,8 +395,6 @@ namespace CyreZo.Client
             foreach (Player player in Players)
             {
                 Ped ped = player.Character;
-                Vector3 entityPos = Game.PlayerPed.Position;
-                Vector3 targetPos = ped.Position;
 
                 if (!NetworkIsPlayerActive(player.Handle) ||
                     ped.Handle == Game.PlayerPed.Handle)
@@ -455,9 +451,8 @@ namespace CyreZo.Client
             Tuple<Player, double> closestPlayer = GetClosestPlayer();
             Player player = closestPlayer.Item1;
             if (player == null || GetVehiclePedIsIn(player.Character.Handle, false) != vehicle) return null;
-            int seat = (int)player.Character.SeatIndex;
             ret.player = player.Character.Handle;
-            ret.seat = (int)seat;
+            ret.seat = (int)player.Character.SeatIndex;
             return ret;
         }
     }

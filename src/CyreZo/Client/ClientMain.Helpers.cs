@@ -61,7 +61,6 @@ namespace CyreZo.Client
         {
             if (arguments != null && arguments.Count == 1)
             {
-                string arg1 = arguments.First().ToString().ToLower();
                 DrugSwab(arguments[0].ToString());
             }
             else
@@ -83,8 +82,7 @@ namespace CyreZo.Client
                 }
                 else
                 {
-                    string bac = localbac;
-                    Game.Player.State.Set("leobac", bac.ToString(), true);
+                    Game.Player.State.Set("leobac", localbac, true);
                     utils.Notify("BAC Level set to: " + localbac, "success");
                 }
             }

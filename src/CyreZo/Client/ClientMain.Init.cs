@@ -288,8 +288,7 @@ namespace CyreZo.Client
         public async void FlashLightReset()
         {
             isFlashlightReset = true;
-            Player player = Game.Player;
-            Ped playerPed = player.Character;
+            Ped playerPed = Game.Player.Character;
 
             playerPed.Task.ClearSecondary();
             DeleteEntity(ref flashlightProp);

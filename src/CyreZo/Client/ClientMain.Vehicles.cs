@@ -235,12 +235,12 @@ namespace CyreZo.Client
                         {
                             if (!API.DoesEntityExist(megaphoneObject))
                             {
-                                await LoadModel(API.GetHashKey(("prop_megaphone_01")));
-                                megaphoneObject = API.CreateObject(API.GetHashKey(("prop_megaphone_01")), Game.PlayerPed.Position.X, Game.PlayerPed.Position.Y, Game.PlayerPed.Position.Z, true, true, true);
+                                await LoadModel(API.GetHashKey("prop_megaphone_01"));
+                                megaphoneObject = API.CreateObject(API.GetHashKey("prop_megaphone_01"), Game.PlayerPed.Position.X, Game.PlayerPed.Position.Y, Game.PlayerPed.Position.Z, true, true, true);
                                 API.SetEntityCollision(megaphoneObject, false, false);
                             }
                             API.AttachEntityToEntity(megaphoneObject, Game.PlayerPed.Handle, API.GetPedBoneIndex(Game.PlayerPed.Handle, 28422), 0.05f, 0.054f, -0.006f, -71.8855f, -13.0889f, -16.0242f, true, true, false, true, 1, true);
-                            API.SetModelAsNoLongerNeeded((uint)API.GetHashKey(("prop_megaphone_01")));
+                            API.SetModelAsNoLongerNeeded((uint)API.GetHashKey("prop_megaphone_01"));
                             await LoadAnim("telleren@megaphone");
 
                             API.TaskPlayAnim(Game.PlayerPed.Handle, "telleren@megaphone", "megaphone_clip", 2.0f, 2.0f, -1, 49, -1f, false, false, false);
